@@ -115,7 +115,8 @@ namespace WelvoNex
             var wa = Screen.PrimaryScreen.WorkingArea;
             // The size is clamped to the working area in 96-dpi units. At 144 dpi (s = 1.5), a
             // 1920×1040 area becomes 1280×693, so the window gets 1120×693.
-            float s = DeviceDpi / 96f;
+            float s;
+            using (Graphics g = CreateGraphics()) s = g.DpiX / 96f;
             int tw = (int)(wa.Width / s), th = (int)(wa.Height / s);
             int sw = Math.Min(1120, tw), sh = Math.Min(760, th);
             ClientSize = new Size(sw, sh);
