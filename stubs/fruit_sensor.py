@@ -82,7 +82,7 @@ def main():
     attrs = termios.tcgetattr(slave)
     attrs[4] = attrs[5] = termios.B9600
     termios.tcsetattr(slave, termios.TCSANOW, attrs)
-    if os.path.lexists(port):
+    if os.path.islink(port):  # a link left by an earlier run; a real device stays untouched
         os.remove(port)
     os.symlink(os.ttyname(slave), port)
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))

@@ -59,13 +59,13 @@ namespace WelvoNex.Tests
         // Types into a text box, or picks an item of a drop-down list.
         public void Set(string field, string text)
         {
-            On(() =>
+            Assert.True(On(() =>
             {
                 var combo = Field<Control>(field) as ComboBox;
                 if (combo == null) Field<Control>(field).Text = text;
                 else combo.SelectedItem = text;
                 return combo == null || text.Equals(combo.SelectedItem);
-            });
+            }), field + " has no item " + text);
         }
 
         // Clicks the button that shows this text, without waiting for what it opens.
@@ -91,15 +91,17 @@ namespace WelvoNex.Tests
         {
             Form box = null;
             string said = null;
+            Func<Form> open = () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible && f != box);
             Wait(() => On(() =>
             {
-                box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+                box = open();
                 if (box == null) return false;
                 said = box.Text + "|" + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
                 box.DialogResult = result;
                 return true;
             }));
-            Wait(() => On(() => box.IsDisposed || !box.Visible));
+            // The window takes input again once the modal loop has ended, unless the next box is up.
+            Wait(() => On(() => !box.Visible && (Form.Enabled || open() != null)));
             return said;
         }
 
@@ -126,8 +128,12 @@ namespace WelvoNex.Tests
 
         public void Dispose()
         {
-            if (Form != null) Form.BeginInvoke((MethodInvoker)Form.Close);
-            ui.Join(10000);
+            // Mono may drop a close that comes as a dialog ends, so it is asked again until the window goes.
+            for (int i = 0; i < 20 && Form != null && !ui.Join(500); i++)
+            {
+                try { Form.BeginInvoke((MethodInvoker)Form.Close); } catch (InvalidOperationException) { }
+            }
+            if (ui.IsAlive) throw new TimeoutException("the window did not close");
         }
     }
 
@@ -141,7 +147,7 @@ namespace WelvoNex.Tests
         public Sensor(string name, double mm)
         {
             Port = "/dev/ttyUSB" + name;
-            string script = Path.Combine(Path.GetDirectoryName(typeof(Sensor).Assembly.Location), "../../../../stubs/fruit_sensor.py");
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/fruit_sensor.py");
             proc = Process.Start(new ProcessStartInfo("python3", script + " " + Port + " " + mm.ToString(CultureInfo.InvariantCulture))
                 { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
             proc.OutputDataReceived += (s, e) => { lock (said) said.AppendLine(e.Data); };
