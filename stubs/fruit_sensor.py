@@ -44,8 +44,10 @@ class Sensor:
         if speed != self.baud or len(frame) < 4 or crc16(frame[:-2]) != frame[-2:] or frame[0] != self.addr:
             return None
         fc = frame[1]
-        if fc not in (0x03, 0x06) or len(frame) != 8:
+        if fc not in (0x03, 0x06):
             return self.reply(bytes([fc | 0x80, 0x01]))
+        if len(frame) != 8:
+            return None
         reg, value = int.from_bytes(frame[2:4], "big"), int.from_bytes(frame[4:6], "big")
         if fc == 0x03:
             if reg != REG_DISP or value != 1:
@@ -97,8 +99,11 @@ def main():
                 if not text:
                     inputs.remove(0)
                 for line in text.split():
-                    sensor.mm = float(line)
-                    say("displacement %.2f" % sensor.mm)
+                    try:
+                        sensor.mm = float(line)
+                        say("displacement %.2f" % sensor.mm)
+                    except ValueError:
+                        say("not a number of mm: " + line)
             if master in ready:
                 frame += os.read(master, 1024)
             elif frame and not ready:
