@@ -59,7 +59,6 @@ class Sensor:
         if (reg == REG_ZERO and value != ZERO_MAGIC) or (reg == REG_ADDR and not 1 <= value <= 254) \
                 or (reg == REG_BAUD and value > 2):
             return self.reply(bytes([0x86, 0x03]))
-        echo = frame
         if reg == REG_ZERO:
             self.zero = self.mm
             say("zero %.2f" % self.zero)
@@ -69,7 +68,7 @@ class Sensor:
         else:
             self.baud = BAUD_CODES[value]
             say("baud %d" % self.baud)
-        return echo
+        return frame  # the echo, sent before a new address or speed takes effect
 
     def reply(self, pdu):
         body = bytes([self.addr]) + pdu
