@@ -7,7 +7,8 @@ lists and opens it as a serial port. Written from what the program and its help 
 
 MM is the displacement it measures, in mm (default 0). A number on a line of its standard input sets a
 new one while it runs. Factory address 1 at 9600 bps; it answers only its own address, with a good CRC,
-at its own speed (read from the pseudo-terminal's settings that the program set). It prints its state.
+at its own speed (read from the pseudo-terminal's settings that the program set), once request and reply
+would have crossed the line at that speed. It prints its state.
 """
 import os
 import pty
@@ -15,6 +16,7 @@ import select
 import signal
 import sys
 import termios
+import time
 import tty
 
 BAUD_CODES = [2400, 4800, 9600]  # 42002 = 0 / 1 / 2
@@ -106,10 +108,12 @@ def main():
             if master in ready:
                 frame += os.read(master, 1024)
             elif frame and not ready:
-                out = sensor.answer(frame, SPEEDS.get(termios.tcgetattr(slave)[5]))
-                frame = b""
+                speed = SPEEDS.get(termios.tcgetattr(slave)[5])
+                out = sensor.answer(frame, speed)
                 if out:
+                    time.sleep((len(frame) + len(out)) * 10 / speed)  # 10 bits a byte on the line
                     os.write(master, out)
+                frame = b""
     finally:
         os.remove(port)
 

@@ -133,7 +133,7 @@ namespace WelvoNex.Tests
             {
                 try { Form.BeginInvoke((MethodInvoker)Form.Close); } catch (InvalidOperationException) { }
             }
-            if (ui.IsAlive) throw new TimeoutException("the window did not close");
+            if (ui.IsAlive) throw new TimeoutException("the window did not close: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " " + f.Text)));
         }
     }
 
