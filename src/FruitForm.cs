@@ -1107,8 +1107,10 @@ namespace WelvoNex
         /// <summary>
         /// Runs on its own thread with a separate port object opened at fixed 8N1 for each speed.
         /// Speeds are tried in the order 9600, 4800, 2400, and the scan stops at the first address
-        /// that gives a valid reply. Each address gets one request and a fixed 45 ms wait, so one
-        /// speed takes roughly 20 × 45 ms plus 220 ms of open and pause time.
+        /// that gives a valid reply. Each address gets one request and a 45 ms wait at 9600 bps,
+        /// stretched in step for the slower speeds so that request and reply have time to cross
+        /// the line, so one speed takes roughly 20 × 45 × 9600 / bps ms plus 220 ms of open and
+        /// pause time.
         /// </summary>
         private void DoSearch(string portName)
         {
@@ -1132,7 +1134,7 @@ namespace WelvoNex
                             p.DiscardInBuffer();
                             byte[] req = ModbusCore.BuildRead(a, FC_READ_HOLDING, REG_DISP, 1);
                             p.Write(req, 0, req.Length);
-                            Thread.Sleep(45);
+                            Thread.Sleep(45 * 9600 / b);
                             int avail = p.BytesToRead;
                             // Seven bytes is the size of a one-register read reply. Anything
                             // shorter counts as no answer; anything longer is cut to its first 7

@@ -258,6 +258,16 @@ namespace WelvoNex.Tests
                     Assert.Equal("9600", app.Text("cmbBaud"));
                     Assert.Equal("1", app.Text("entSlave"));
                     Assert.Equal("● 已连接", app.Text("statusLbl"));
+
+                    // A sensor at 2400 bps, whose reply takes longer to come in than at 9600.
+                    app.Set("cmbDevBaud", "2400");
+                    app.Press("写入波特率");
+                    app.Answer();
+                    app.Answer();
+                    sensor.Measure(6.66);
+                    app.Press("开始搜索");
+                    App.Wait(() => app.Text("lblMm") == "6.66");
+                    Assert.Equal("找到：地址 1 / 2400bps", app.Text("lblSearch"));
                 }
                 // Nothing answers on the port now: the scan closes the connection and finds nothing.
                 app.Press("开始搜索");
