@@ -1184,7 +1184,7 @@ namespace WelvoNex
                     lblSearch.Text = "找到：地址 " + foundAddr + " / " + foundBaud + "bps";
                     AppendLog("搜索到设备：地址 " + foundAddr + "，波特率 " + foundBaud + "bps", C_TEAL);
                     Connect();
-                    DoReadFruit(foundAddr);
+                    if (sp != null && sp.IsOpen) DoReadFruit(foundAddr);
                 }
                 else
                 {
