@@ -34,7 +34,7 @@ namespace WelvoNex
         private const int FC_READ_HOLDING = 0x03;
         private const int FC_WRITE_REG = 0x06;
 
-        private static readonly Color C_BLUE = Color.FromArgb(16, 102, 58);
+        private static readonly Color C_DARK_GREEN = Color.FromArgb(16, 102, 58);
         private static readonly Color C_GREEN = Color.FromArgb(62, 132, 66);
         private static readonly Color C_RED = Color.FromArgb(198, 40, 40);
         private static readonly Color C_TEAL = Color.FromArgb(0, 110, 60);
@@ -127,10 +127,10 @@ namespace WelvoNex
             catch { }
 
             // 顶栏
-            var header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BLUE };
-            var brand = new Label { Text = BRAND, ForeColor = Color.White, BackColor = C_BLUE, Font = new Font("Microsoft YaHei", 13f, FontStyle.Bold), AutoSize = true, Location = new Point(16, 10) };
-            var sub = new Label { Text = APP_TITLE + "  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BLUE, Font = new Font("Microsoft YaHei", 10f), AutoSize = true, Location = new Point(16 + brand.PreferredWidth + 8, 13) };
-            statusLbl = new Label { Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179), BackColor = C_BLUE, Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            var header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_DARK_GREEN };
+            var brand = new Label { Text = BRAND, ForeColor = Color.White, BackColor = C_DARK_GREEN, Font = new Font("Microsoft YaHei", 13f, FontStyle.Bold), AutoSize = true, Location = new Point(16, 10) };
+            var sub = new Label { Text = APP_TITLE + "  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_DARK_GREEN, Font = new Font("Microsoft YaHei", 10f), AutoSize = true, Location = new Point(16 + brand.PreferredWidth + 8, 13) };
+            statusLbl = new Label { Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179), BackColor = C_DARK_GREEN, Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             header.Controls.Add(brand);
             header.Controls.Add(sub);
             header.Controls.Add(statusLbl);
@@ -198,7 +198,7 @@ namespace WelvoNex
             cmbStop = AddCombo(gbPort, 80, 134, 158);
             cmbStop.Items.AddRange(new object[] { "1", "1.5", "2" });
             cmbStop.SelectedItem = "1";
-            btnConnect = new Button { Text = "连接设备", Left = 12, Top = 160, Width = 260, Height = 24, BackColor = C_BLUE, ForeColor = Color.White };
+            btnConnect = new Button { Text = "连接设备", Left = 12, Top = 160, Width = 260, Height = 24, BackColor = C_DARK_GREEN, ForeColor = Color.White };
             MakeFlat(btnConnect);
             btnConnect.Click += delegate { ToggleConnect(); };
             gbPort.Controls.Add(btnConnect);
@@ -252,7 +252,7 @@ namespace WelvoNex
                 }
             };
             var lblCap = new Label { Text = "实时位移（果实 / 茎杆膨胀量）", Left = 14, Top = 10, AutoSize = true, ForeColor = C_TEAL, BackColor = card.BackColor, Font = new Font("Microsoft YaHei", 9f, FontStyle.Bold) };
-            lblMm = new Label { Text = "0.00", Left = 14, Top = 28, AutoSize = true, ForeColor = C_BLUE, BackColor = card.BackColor, Font = new Font("Microsoft YaHei", 40f, FontStyle.Bold) };
+            lblMm = new Label { Text = "0.00", Left = 14, Top = 28, AutoSize = true, ForeColor = C_DARK_GREEN, BackColor = card.BackColor, Font = new Font("Microsoft YaHei", 40f, FontStyle.Bold) };
             lblUnit = new Label { Text = "mm", Left = 150, Top = 68, Width = 70, Height = 26, AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, ForeColor = C_GRAY, BackColor = card.BackColor, Font = new Font("Microsoft YaHei", 14f) };
             lblRaw = new Label { Text = "原始寄存器  —        0x----", Left = 14, Top = 116, AutoSize = true, ForeColor = Color.FromArgb(51, 51, 51), BackColor = card.BackColor, Font = new Font("Microsoft YaHei", 9f) };
             lblTime = new Label { Text = "等待读取", Left = 300, Top = 116, Width = 178, Height = 20, TextAlign = ContentAlignment.MiddleRight, ForeColor = C_GRAY, BackColor = card.BackColor, Font = new Font("Microsoft YaHei", 8f) };
@@ -271,7 +271,7 @@ namespace WelvoNex
             {
                 var cell = new Panel { Left = 6 + i * 97, Top = 4, Width = 91, Height = 74, BackColor = C_SOFT };
                 var cap = new Label { Text = capNames[i], Left = 0, Top = 8, Width = 91, Height = 18, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C_GRAY, BackColor = C_SOFT, Font = new Font("Microsoft YaHei", 8f) };
-                var val = new Label { Text = "—", Left = 0, Top = 30, Width = 91, Height = 30, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C_BLUE, BackColor = C_SOFT, Font = new Font("Microsoft YaHei", 12f, FontStyle.Bold) };
+                var val = new Label { Text = "—", Left = 0, Top = 30, Width = 91, Height = 30, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C_DARK_GREEN, BackColor = C_SOFT, Font = new Font("Microsoft YaHei", 12f, FontStyle.Bold) };
                 cell.Controls.Add(cap);
                 cell.Controls.Add(val);
                 stats.Controls.Add(cell);
@@ -312,7 +312,7 @@ namespace WelvoNex
             var gbZero = new GroupBox { Text = " 传感器调零 ", Left = 8, Top = 6, Width = 284, Height = 112, BackColor = C_BG };
             var zeroTip = new Label { Text = "把当前位移设为 0（写 40081 = 0xA55A）。\r\n请先装好果实、读数稳定后再执行。", Left = 12, Top = 20, Width = 258, Height = 34, ForeColor = C_GRAY, BackColor = C_BG, Font = new Font("Microsoft YaHei", 8f) };
             gbZero.Controls.Add(zeroTip);
-            btnZero = new Button { Text = "执行调零", Left = 12, Top = 62, Width = 260, Height = 30, BackColor = C_BLUE, ForeColor = Color.White };
+            btnZero = new Button { Text = "执行调零", Left = 12, Top = 62, Width = 260, Height = 30, BackColor = C_DARK_GREEN, ForeColor = Color.White };
             MakeFlat(btnZero);
             btnZero.Click += delegate { DoZero(); };
             gbZero.Controls.Add(btnZero);
@@ -494,7 +494,7 @@ namespace WelvoNex
                 return;
             }
             btnConnect.Text = on ? "断开连接" : "连接设备";
-            btnConnect.BackColor = on ? C_RED : C_BLUE;
+            btnConnect.BackColor = on ? C_RED : C_DARK_GREEN;
             statusLbl.Text = on ? "● 已连接" : "● 未连接";
             statusLbl.ForeColor = on ? Color.FromArgb(172, 232, 164) : Color.FromArgb(255, 179, 179);
             btnPoll.Enabled = on;
@@ -601,7 +601,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] req = ModbusCore.BuildRead(slave, FC_READ_HOLDING, REG_DISP, 1);
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_DARK_GREEN);
                 byte[] raw; string err;
                 if (!ReceiveFrame(slave, out raw, out err))
                 {
@@ -716,7 +716,7 @@ namespace WelvoNex
                     sp.DiscardInBuffer();
                     byte[] req = ModbusCore.BuildWriteReg(slave, addr, value);
                     sp.Write(req, 0, req.Length);
-                    AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(req), C_DARK_GREEN);
                     byte[] raw; string err;
                     if (!ReceiveFrame(slave, out raw, out err))
                     {
@@ -828,7 +828,7 @@ namespace WelvoNex
             for (int i = 0; i < 5; i++)
             {
                 statValue[i].Text = "—";
-                statValue[i].ForeColor = C_BLUE;
+                statValue[i].ForeColor = C_DARK_GREEN;
             }
             pnlTrend.Invalidate();
         }
@@ -858,7 +858,7 @@ namespace WelvoNex
             int pw = pnlTrend.Width, ph = pnlTrend.Height;
             using (var outer = new Pen(Color.FromArgb(220, 228, 216))) g.DrawRectangle(outer, 0, 0, pw - 1, ph - 1);
             using (var f = new Font("Microsoft YaHei", 9f, FontStyle.Bold))
-            using (var b = new SolidBrush(C_BLUE))
+            using (var b = new SolidBrush(C_DARK_GREEN))
                 g.DrawString("位移趋势（mm）", f, b, 10, 7);
             Rectangle maa = new Rectangle(54, 30, pw - 72, ph - 62);
             if (maa.Width < 60 || maa.Height < 40) return;
@@ -934,7 +934,7 @@ namespace WelvoNex
             }
             if (npts >= 2)
             {
-                using (var pn = new Pen(C_BLUE, 1.6f))
+                using (var pn = new Pen(C_DARK_GREEN, 1.6f))
                     g.DrawLines(pn, pts);
                 using (var fillB = new SolidBrush(Color.FromArgb(26, 16, 102, 58)))
                 {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace WelvoNex {
     internal class FruitHelpForm : Form {
-        private static readonly Color C_BLUE = Color.FromArgb(16, 102, 58);
+        private static readonly Color C_DARK_GREEN = Color.FromArgb(16, 102, 58);
         private static readonly Color C_SOFT = Color.FromArgb(234, 242, 232);
 
         /// <summary>
@@ -102,9 +102,9 @@ namespace WelvoNex {
             BackColor = Color.White;
             AutoScaleMode = AutoScaleMode.Dpi;
 
-            var header = new Panel() { Dock = DockStyle.Top, Height = 42, BackColor = C_BLUE };
+            var header = new Panel() { Dock = DockStyle.Top, Height = 42, BackColor = C_DARK_GREEN };
             var title = new Label() {
-                Text = "使用说明 · 果实膨大传感器调试工具", ForeColor = Color.White, BackColor = C_BLUE,
+                Text = "使用说明 · 果实膨大传感器调试工具", ForeColor = Color.White, BackColor = C_DARK_GREEN,
                 Font = new Font("Microsoft YaHei", 11, FontStyle.Bold), AutoSize = true, Location = new Point(16, 10) };
             header.Controls.Add(title);
 
@@ -134,7 +134,7 @@ namespace WelvoNex {
             // no anchor. It stays put only because the dialog cannot be resized.
             var close = new Button() {
                 Text = "关闭", Left = ClientSize.Width - 110, Top = 9, Width = 90, Height = 28,
-                FlatStyle = FlatStyle.Flat, BackColor = C_BLUE, ForeColor = Color.White,
+                FlatStyle = FlatStyle.Flat, BackColor = C_DARK_GREEN, ForeColor = Color.White,
                 Font = new Font("Microsoft YaHei", 9, FontStyle.Bold) };
             close.FlatAppearance.BorderSize = 0;
             close.Click += delegate { Close(); };
