@@ -795,7 +795,7 @@ namespace WelvoNex
             // changes with its value.
             lblUnit.Left = lblMm.Left + textW + 10;
             lblUnit.Top = lblMm.Top + lblMm.Height - lblUnit.Height - 12;
-            lblRaw.Text = "原始寄存器  " + lastRaw + "        " + lastRaw.ToString("X4").Insert(0, "0x");
+            lblRaw.Text = "原始寄存器  " + lastRaw + "        0x" + lastRaw.ToString("X4");
             lblTime.Text = DateTime.Now.ToString("HH:mm:ss");
             statValue[0].Text = f.ToString("F2");
             double delta = cur - f;
@@ -860,20 +860,20 @@ namespace WelvoNex
             using (var f = new Font("Microsoft YaHei", 9f, FontStyle.Bold))
             using (var b = new SolidBrush(C_DARK_GREEN))
                 g.DrawString("位移趋势（mm）", f, b, 10, 7);
-            Rectangle maa = new Rectangle(54, 30, pw - 72, ph - 62);
-            if (maa.Width < 60 || maa.Height < 40) return;
+            Rectangle plot = new Rectangle(54, 30, pw - 72, ph - 62);
+            if (plot.Width < 60 || plot.Height < 40) return;
             List<Sample> snap;
             // The samples are copied so drawing does not hold dataLock while the worker appends.
             lock (dataLock) { snap = new List<Sample>(samples); }
             using (var bd = new Pen(Color.FromArgb(170, 188, 164)))
-                g.DrawRectangle(bd, maa);
+                g.DrawRectangle(bd, plot);
             if (snap.Count < 2)
             {
                 using (var f = new Font("Microsoft YaHei", 10f))
                 using (var b = new SolidBrush(Color.FromArgb(140, 152, 138)))
                 {
                     SizeF sz = g.MeasureString("等待数据…  连接设备后点【读取一次】或【开始轮询】", f);
-                    g.DrawString("等待数据…  连接设备后点【读取一次】或【开始轮询】", f, b, maa.Left + (maa.Width - sz.Width) / 2f, maa.Top + (maa.Height - sz.Height) / 2f);
+                    g.DrawString("等待数据…  连接设备后点【读取一次】或【开始轮询】", f, b, plot.Left + (plot.Width - sz.Width) / 2f, plot.Top + (plot.Height - sz.Height) / 2f);
                 }
                 return;
             }
@@ -881,8 +881,8 @@ namespace WelvoNex
             {
                 for (int i = 1; i < 4; i++)
                 {
-                    int gy = maa.Top + maa.Height * i / 4;
-                    g.DrawLine(gridPen, maa.Left, gy, maa.Right, gy);
+                    int gy = plot.Top + plot.Height * i / 4;
+                    g.DrawLine(gridPen, plot.Left, gy, plot.Right, gy);
                 }
             }
             int npts = Math.Min(300, snap.Count);
@@ -918,18 +918,18 @@ namespace WelvoNex
                 for (int i = 0; i <= 4; i++)
                 {
                     double v = maxV - span * i / 4.0;
-                    int gy = maa.Top + maa.Height * i / 4;
+                    int gy = plot.Top + plot.Height * i / 4;
                     string s2 = v.ToString("F2");
                     SizeF sz = g.MeasureString(s2, f);
-                    g.DrawString(s2, f, b, maa.Left - sz.Width - 6, gy - sz.Height / 2f);
+                    g.DrawString(s2, f, b, plot.Left - sz.Width - 6, gy - sz.Height / 2f);
                 }
             }
             PointF[] pts = new PointF[npts];
             for (int i = 0; i < npts; i++)
             {
                 double v = snap[start + i].Mm;
-                float px = maa.Left + (npts == 1 ? 0 : (float)maa.Width * i / (npts - 1));
-                float py = maa.Top + maa.Height - (float)((v - minV) / span * maa.Height);
+                float px = plot.Left + (npts == 1 ? 0 : (float)plot.Width * i / (npts - 1));
+                float py = plot.Top + plot.Height - (float)((v - minV) / span * plot.Height);
                 pts[i] = new PointF(px, py);
             }
             if (npts >= 2)
@@ -939,8 +939,8 @@ namespace WelvoNex
                 using (var fillB = new SolidBrush(Color.FromArgb(26, 16, 102, 58)))
                 {
                     List<PointF> poly = new List<PointF>(pts);
-                    poly.Add(new PointF(pts[npts - 1].X, maa.Bottom - 1));
-                    poly.Add(new PointF(pts[0].X, maa.Bottom - 1));
+                    poly.Add(new PointF(pts[npts - 1].X, plot.Bottom - 1));
+                    poly.Add(new PointF(pts[0].X, plot.Bottom - 1));
                     g.FillPolygon(fillB, poly.ToArray());
                 }
                 using (var lastB = new SolidBrush(C_GREEN))
@@ -951,13 +951,13 @@ namespace WelvoNex
             {
                 string t1 = snap[start].Time.ToString("HH:mm:ss");
                 string t2 = snap[snap.Count - 1].Time.ToString("HH:mm:ss");
-                g.DrawString(t1, f, b, maa.Left, maa.Bottom + 4);
+                g.DrawString(t1, f, b, plot.Left, plot.Bottom + 4);
                 SizeF sz = g.MeasureString(t2, f);
-                g.DrawString(t2, f, b, maa.Right - sz.Width, maa.Bottom + 4);
+                g.DrawString(t2, f, b, plot.Right - sz.Width, plot.Bottom + 4);
                 if (snap.Count > npts)
                 {
                     string note = "（显示最近 " + npts + " 点 / 共 " + snap.Count + " 点）";
-                    g.DrawString(note, f, b, maa.Left + 70, maa.Bottom + 4);
+                    g.DrawString(note, f, b, plot.Left + 70, plot.Bottom + 4);
                 }
             }
         }
