@@ -58,13 +58,13 @@ namespace WelvoNex
 
         public static byte[] BuildWriteReg(int slave, int addr, int value)
         {
-            return WithCrc(new byte[] { (byte)slave, 0x06, (byte)(addr >> 8), (byte)addr, (byte)(value >> 8), (byte)value });
+            return WithCrc(new byte[] { (byte)slave, FC_WRITE_REG, (byte)(addr >> 8), (byte)addr, (byte)(value >> 8), (byte)value });
         }
 
         public static byte[] BuildWriteCoil(int slave, int addr, bool on)
         {
             // ON is sent as 0xFF00 and OFF as 0x0000.
-            byte[] b = new byte[6] { (byte)slave, 0x05, (byte)(addr >> 8), (byte)addr,
+            byte[] b = new byte[6] { (byte)slave, FC_WRITE_COIL, (byte)(addr >> 8), (byte)addr,
                 on ? (byte)0xFF : (byte)0, 0x00 };
             return WithCrc(b);
         }
@@ -72,7 +72,7 @@ namespace WelvoNex
         public static byte[] BuildWriteMultiRegs(int slave, int addr, int[] values)
         {
             byte[] b = new byte[7 + values.Length * 2];
-            b[0] = (byte)slave; b[1] = 0x10;
+            b[0] = (byte)slave; b[1] = FC_WRITE_MULTI_REGS;
             b[2] = (byte)(addr >> 8); b[3] = (byte)addr;
             // For three values the quantity is 0x0003, the byte count is 6, and the frame is 13
             // bytes before the CRC.
@@ -91,7 +91,7 @@ namespace WelvoNex
             // Rounds up, so 10 coils take 2 bytes.
             int nb = (q + 7) / 8;
             byte[] b = new byte[7 + nb];
-            b[0] = (byte)slave; b[1] = 0x0F;
+            b[0] = (byte)slave; b[1] = FC_WRITE_MULTI_COILS;
             b[2] = (byte)(addr >> 8); b[3] = (byte)addr;
             b[4] = (byte)(q >> 8); b[5] = (byte)q; b[6] = (byte)nb;
             for (int i = 0; i < nb; i++)
