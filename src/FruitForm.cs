@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.IO.Ports;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -123,7 +122,7 @@ namespace WelvoNex
             MinimumSize = new Size(Math.Min(980, sw), Math.Min(660, sh));
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.White;
-            try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
             catch { }
 
             // 顶栏
@@ -841,7 +840,7 @@ namespace WelvoNex
             try { PaintTrendCore(e.Graphics); }
             catch (Exception ex)
             {
-                try { File.AppendAllText(Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "paint.log"), DateTime.Now.ToString("HH:mm:ss") + " " + ex + "\r\n"); }
+                try { File.AppendAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "paint.log"), DateTime.Now.ToString("HH:mm:ss") + " " + ex + "\r\n"); }
                 catch { }
             }
         }
@@ -1210,7 +1209,7 @@ namespace WelvoNex
                 }
                 snap = new List<Sample>(samples);
             }
-            string dir = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            string dir = Path.GetDirectoryName(Application.ExecutablePath);
             string path = Path.Combine(dir, "位移记录_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".csv");
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("序号,时间,原始寄存器,位移(mm)");
