@@ -644,7 +644,7 @@ namespace WelvoNex
                     int func = sp.ReadByte();
                     if (func < 0) { err = "接收超时（帧头不完整）"; return false; }
                     bool exc = (func & 0x80) != 0;
-                    bool fixedFunc = (func == ModbusCore.FC_WRITE_COIL || func == FC_WRITE_REG || func == ModbusCore.FC_WRITE_MULTI_COILS || func == ModbusCore.FC_WRITE_MULTI_REGS);
+                    bool fixedFunc = (func == ModbusCore.FC_WRITE_COIL || func == ModbusCore.FC_WRITE_REG || func == ModbusCore.FC_WRITE_MULTI_COILS || func == ModbusCore.FC_WRITE_MULTI_REGS);
                     bool normalFunc = (func >= ModbusCore.FC_READ_COILS && func <= ModbusCore.FC_READ_INPUT);
                     // An address match followed by a function code outside these three groups is
                     // treated as a false start. Both bytes are dropped and the search for the
